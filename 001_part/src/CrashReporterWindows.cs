@@ -10,6 +10,9 @@ public class CrashReporterWindows
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public static void Main(string[] args)
     {
+        // The application exists before the task below can Invoke on it.
+        new Eto.Forms.Application();
+
         // The event log is read off the UI thread so the reporter window opens without waiting;
         // the result is passed back through Invoke because the crash log belongs to the UI.
         Task.Run(() =>
