@@ -47,7 +47,7 @@ public class CrashReporterWindows
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public static string GetWindowsEventLog()
     {
-        var log = new EventLog("Application");
+        using var log = new EventLog("Application");
         var entries = log.Entries.Cast<EventLogEntry>().Where(x =>
         {
             return x.Source == "Application Error" && IsVintageStoryCrash(x);
