@@ -56,16 +56,16 @@ public class CrashReporterWindows
         // Entries come oldest first, so Reverse keeps the three newest.
         var crashEntries = entries.Reverse().Take(3).Select(x => new { x.TimeGenerated, x.Site, x.Source, x.Message }).ToList();
 
-        string log2 = null;
+        string eventLogText = null;
 
         if (crashEntries.Count > 0)
         {
             string crashLog = string.Join("\r\n--------------\r\n", crashEntries);
 
-            log2 = $"\nEvent Log entries for Vintagestory.exe, the latest {crashEntries.Count}\r\n==================================\r\n{crashLog}";
+            eventLogText = $"\nEvent Log entries for Vintagestory.exe, the latest {crashEntries.Count}\r\n==================================\r\n{crashLog}";
         }
 
         // Stays null when no matching entry exists.
-        return log2;
+        return eventLogText;
     }
 }
