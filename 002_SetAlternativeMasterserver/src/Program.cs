@@ -146,10 +146,10 @@ Otherwise, place the executable in the same folder where you installed Vintagest
                     // it.
                     return Assembly.LoadFrom(actualAssemblyPath);
                 }
-                catch (Exception outerEx)
+                catch (Exception ex)
                 {
                     // Wrapped so the message names the assembly and the file that failed.
-                    throw new Exception($"Failed to load assembly '{args.Name}' from '{actualAssemblyPath}'", outerEx);
+                    throw new Exception($"Failed to load assembly '{args.Name}' from '{actualAssemblyPath}'", ex);
                 }
             }
         }
